@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace msclr.interop
+{
+    internal class context_node_base
+    {
+        public static bool _Needs_Context = true;
+
+        public context_node_base()
+        {
+        }
+    }
+
+    internal partial class marshal_context : IDisposable
+    {
+        internal readonly LinkedList<object> _clean_up_list = new LinkedList<object>();
+
+        public marshal_context()
+        {
+        }
+
+        public unsafe string MarshalFromNative(char** from)
+        {
+            string result = NativeToStringMarshaler.marshal_as(from, _clean_up_list);
+            return result;
+        }
+
+        public unsafe char* MarshalToNative(string from)
+        {
+            char* result = StringToNativeMarshaler.marshal_as(from, _clean_up_list);
+            return result;
+        }
+
+        private void CleanUp()
+        {
+            foreach (object node in _clean_up_list)
+            {
+                IDisposable disposable = node as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                CleanUp();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        public class NativeToStringMarshaler
+        {
+            public NativeToStringMarshaler()
+            {
+            }
+
+            public static unsafe string marshal_as(char** from, LinkedList<object> clean_up_list)
+            {
+                string result = CRTWrapper.MarshalAs(from);
+                return result;
+            }
+        }
+
+        public partial class StringToNativeMarshaler
+        {
+            public StringToNativeMarshaler()
+            {
+            }
+        }
+    }
+
+    internal class NativeBuffer : context_node_base, IDisposable
+    {
+        private unsafe sbyte* _ptr;
+
+        private void Destroy()
+        {
+            Release();
+        }
+
+        private unsafe void Release()
+        {
+            if (_ptr != null)
+            {
+                CRTWrapper.Free((void*)_ptr);
+            }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Destroy();
+            }
+            else
+            {
+                Release();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal class UnicodeStringHandle : context_node_base, IDisposable
+    {
+        private IntPtr _ip;
+
+        public unsafe UnicodeStringHandle(char** to_object, string from_object)
+        {
+            IntPtr ip = Marshal.StringToHGlobalUni(from_object);
+            _ip = ip;
+            *to_object = (char*)_ip.ToPointer();
+        }
+
+        private void Destroy()
+        {
+            Release();
+        }
+
+        private void Release()
+        {
+            if (_ip != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(_ip);
+            }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Destroy();
+            }
+            else
+            {
+                Release();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal class NoContextNode : context_node_base
+    {
+        public static new bool _Needs_Context = false;
+
+        public NoContextNode()
+        {
+        }
+    }
+}
