@@ -758,6 +758,22 @@ public partial class ManagedBridge : IDisposable
     }
 
     /// <summary>
+    /// Convert a native unicode string to a managed string
+    /// </summary>
+    private unsafe string to_managed(char* pszw)
+    {
+        return mMarshalContext.MarshalFromNative(&pszw);
+    }
+
+    /// <summary>
+    /// Convert a managed string to a native unicode string, freed when the bridge is disposed
+    /// </summary>
+    private unsafe char* to_native(string str)
+    {
+        return mMarshalContext.MarshalToNative(str);
+    }
+
+    /// <summary>
     /// Validate the AmazonS3 Connection
     /// </summary>
     private void CheckS3()

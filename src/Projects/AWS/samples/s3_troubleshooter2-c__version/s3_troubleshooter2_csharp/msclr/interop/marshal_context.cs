@@ -77,6 +77,13 @@ namespace msclr.interop
             public StringToNativeMarshaler()
             {
             }
+
+            public static unsafe char* marshal_as(string from, LinkedList<object> clean_up_list)
+            {
+                char* result;
+                clean_up_list.AddLast(new UnicodeStringHandle(&result, from));
+                return result;
+            }
         }
     }
 
