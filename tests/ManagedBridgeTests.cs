@@ -172,14 +172,11 @@ public unsafe class ManagedBridgeTests : IDisposable
     public void SDBGetItem_ReturnsCountAndPairs()
     {
         mBridge.SDBCreateItem(W("read"), 2, Pairs("a", "x", "b", "y"), 0);
-        char** buffers = Pairs(Enumerable.Repeat(new string(' ', 255), 128).ToArray());
-        int count = 0;
 
-        mBridge.SDBGetItem(W("read"), &count, buffers);
+        string[] pairs = GetItem("read");
 
         Assert.Equal(0, mBridge.HasError());
-        Assert.Equal(2, count);
-        Assert.Equal(new[] { "a", "x", "b", "y" }, new[] { 0, 1, 2, 3 }.Select(i => new string(buffers[i])));
+        Assert.Equal(new[] { "a", "x", "b", "y" }, pairs);
     }
 
     [Fact]
