@@ -155,6 +155,10 @@ public unsafe class ManagedBridgeTests : IDisposable
         mBridge.SDBCreateItem(W("created"), 2, Pairs("id", "2", "state", "other"), 0);
         Assert.Equal(1, mBridge.HasError());
         Assert.Equal(new[] { "id", "1", "state", "new" }, GetItem("created"));
+
+        mBridge.SDBCreateItem(W("created"), 2, Pairs("state", "other", "id", "2"), 2);
+        Assert.Equal(1, mBridge.HasError());
+        Assert.Equal(new[] { "id", "1", "state", "new" }, GetItem("created"));
     }
 
     [Fact]
@@ -212,6 +216,12 @@ public unsafe class ManagedBridgeTests : IDisposable
 
         Assert.Equal(0, mBridge.HasError());
         Assert.Equal(0, mBridge.SDBDoesItemExist(W("old-name")));
+        Assert.Equal(new[] { "id", "1", "state", "new" }, GetItem("new-name"));
+
+        // the new item cannot be written: the old one stays
+        Directory.CreateDirectory(Path.Combine(StubRoot, "sdb", "domain", "unwritable"));
+        mBridge.SDBRenameItem(W("new-name"), W("unwritable"));
+        Assert.Equal(1, mBridge.HasError());
         Assert.Equal(new[] { "id", "1", "state", "new" }, GetItem("new-name"));
     }
 

@@ -376,11 +376,11 @@ public partial class ManagedBridge : IDisposable
                     putRequest.WithAttribute(attributes);
                 }
 
-                SDBDeleteItem(pszwOrigItemName);
+                mSDBClient.PutAttributes(putRequest);
 
-                if (this.HasError() == 0)
+                if (this.HasError() == 0 && to_managed(pszwOrigItemName) != to_managed(pszwNewItemName))
                 {
-                    mSDBClient.PutAttributes(putRequest);
+                    SDBDeleteItem(pszwOrigItemName);
                 }
             }
 
@@ -418,24 +418,18 @@ public partial class ManagedBridge : IDisposable
         try
         {
             CheckSDB();
+            // All attributes go in one request, so the condition guards them all
+            request = new PutAttributesRequest();
+            request.WithDomainName(mSDBDomain).WithItemName(to_managed(pszwItemName));
             for (i = 0; i < iAttr * 2; i += 2)
             {
                 if (i == iNonReplaceAttr)
                 {
                     // This is the non-replace attribute, so include condition
                     // checking (i.e. fail on update)
-                    request = new PutAttributesRequest();
-                    request.WithDomainName(mSDBDomain).WithItemName(to_managed(pszwItemName)).WithExpected(
+                    request.WithExpected(
                         new UpdateCondition().WithName(to_managed(ppAttrs[i])).WithExists(
                         false));
-
-                }
-                else
-                {
-                    // This is a normal attribute, so do not include condition
-                    // checking (i.e. do not fail on update)
-                    request = new PutAttributesRequest();
-                    request.WithDomainName(mSDBDomain).WithItemName(to_managed(pszwItemName));
 
                 }
 
@@ -444,9 +438,9 @@ public partial class ManagedBridge : IDisposable
                 atts.Add(
                         new ReplaceableAttribute().WithName(to_managed(ppAttrs[i])).WithValue(
                         to_managed(ppAttrs[i + 1])).WithReplace(true));
-
-                mSDBClient.PutAttributes(request);
             }
+
+            mSDBClient.PutAttributes(request);
 
         }
         catch (Exception exc)
