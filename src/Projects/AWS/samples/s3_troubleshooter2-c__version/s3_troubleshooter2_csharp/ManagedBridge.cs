@@ -108,7 +108,6 @@ public partial class ManagedBridge : IDisposable
         char* pszwModDateOut)
     {
         PutObjectResponse res = null;
-        Exception error = null;
 
         ClearLastError();
 
@@ -143,15 +142,13 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception err)
         {
-            error = err;
-            StoreLastError(error);
+            StoreLastError(err);
         }
     }
 
     public unsafe void S3DeleteObject(
         char* pszwObjectKey)
     {
-        Exception error = null;
         DeleteObjectRequest request = null;
         DeleteObjectResponse response = null;
         ClearLastError();
@@ -167,8 +164,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception err)
         {
-            error = err;
-            StoreLastError(error);
+            StoreLastError(err);
         }
     }
 
@@ -179,7 +175,6 @@ public partial class ManagedBridge : IDisposable
         string objectPath;
         GetObjectResponse response = null;
         GetObjectRequest request;
-        Exception error = null;
         ClearLastError();
 
         try
@@ -218,8 +213,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception err)
         {
-            error = err;
-            StoreLastError(error);
+            StoreLastError(err);
         }
     }
 
@@ -228,7 +222,6 @@ public partial class ManagedBridge : IDisposable
         char* pszwModDateOut)
     {
         GetObjectMetadataResponse res;
-        Exception error = null;
         GetObjectMetadataRequest request = null;
         ClearLastError();
 
@@ -262,15 +255,13 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception err)
         {
-            error = err;
-            StoreLastError(error);
+            StoreLastError(err);
         }
     }
 
     public unsafe int S3DoesObjectExist(
         char* pszwObjectKey)
     {
-        Exception error = null;
         ClearLastError();
 
         try
@@ -301,8 +292,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            error = exc;
-            StoreLastError(error);
+            StoreLastError(exc);
             return (0);
         }
     }
@@ -314,7 +304,6 @@ public partial class ManagedBridge : IDisposable
     public unsafe void SDBDeleteItem(
         char* pszwItemName)
     {
-        Exception Error = null;
         DeleteAttributesRequest request = null;
         DeleteAttributesResponse response = null;
         ClearLastError();
@@ -328,8 +317,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            Error = exc;
-            StoreLastError(Error);
+            StoreLastError(exc);
         }
 
     }
@@ -343,7 +331,6 @@ public partial class ManagedBridge : IDisposable
         char* pszwOrigItemName,
         char* pszwNewItemName)
     {
-        Exception Error = null;
         GetAttributesRequest getRequest = null;
         GetAttributesResponse getResponse = null;
         GetAttributesResult getResult = null;
@@ -387,8 +374,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            Error = exc;
-            StoreLastError(Error);
+            StoreLastError(exc);
         }
 
     }
@@ -411,7 +397,6 @@ public partial class ManagedBridge : IDisposable
         int iNonReplaceAttr)
     {
         int i;
-        Exception Error = null;
         PutAttributesRequest request = null;
         ClearLastError();
 
@@ -445,8 +430,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            Error = exc;
-            StoreLastError(Error);
+            StoreLastError(exc);
         }
     }
 
@@ -464,7 +448,6 @@ public partial class ManagedBridge : IDisposable
         char** ppAttrs)
     {
         int i;
-        Exception Error = null;
         PutAttributesRequest request = null;
         ClearLastError();
 
@@ -488,8 +471,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            Error = exc;
-            this.StoreLastError(Error);
+            this.StoreLastError(exc);
         }
     }
 
@@ -507,7 +489,6 @@ public partial class ManagedBridge : IDisposable
         char** ppAttrs)
     {
         int i;
-        Exception Error = null;
         GetAttributesRequest request = null;
         GetAttributesResponse response = null;
         GetAttributesResult result = null;
@@ -560,8 +541,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            Error = exc;
-            StoreLastError(Error);
+            StoreLastError(exc);
         }
 
     }
@@ -574,11 +554,9 @@ public partial class ManagedBridge : IDisposable
     public unsafe int SDBDoesItemExist(
         char* pszwItemName)
     {
-        Exception exc;
         GetAttributesResult result;
         GetAttributesResponse response = null;
         GetAttributesRequest request = null;
-        exc = null;
         ClearLastError();
 
         try
@@ -604,8 +582,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception err)
         {
-            exc = err;
-            StoreLastError(exc);
+            StoreLastError(err);
             return (0);
         }
     }
@@ -639,7 +616,6 @@ public partial class ManagedBridge : IDisposable
         Body bodyEmail = null;
         Message email = null;
         SendEmailRequest sendRequest = null;
-        Exception ex;
 
         ClearLastError();
 
@@ -680,8 +656,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception exc)
         {
-            ex = exc;
-            StoreLastError(ex);
+            StoreLastError(exc);
         }
     }
 
