@@ -119,7 +119,6 @@ public partial class ManagedBridge : IDisposable
             PutObjectRequest request = new PutObjectRequest();
             request.WithBucketName(mS3Bucket).
                     WithFilePath(to_managed(pszwObjectPath)).WithKey(to_managed(pszwObjectKey));
-            res = null;
 
             try
             {
@@ -150,7 +149,6 @@ public partial class ManagedBridge : IDisposable
         char* pszwObjectKey)
     {
         DeleteObjectRequest request = null;
-        DeleteObjectResponse response = null;
         ClearLastError();
 
         try
@@ -158,7 +156,7 @@ public partial class ManagedBridge : IDisposable
             CheckS3();
             request = new DeleteObjectRequest();
             request.WithBucketName(mS3Bucket).WithKey(to_managed(pszwObjectKey));
-            response = mS3Client.DeleteObject(request);
+            mS3Client.DeleteObject(request);
 
 
         }
@@ -184,8 +182,6 @@ public partial class ManagedBridge : IDisposable
             request = new GetObjectRequest();
 
             request.WithBucketName(mS3Bucket).WithKey(to_managed(pszwObjectKey));
-
-            response = null;
 
             try
             {
@@ -305,14 +301,13 @@ public partial class ManagedBridge : IDisposable
         char* pszwItemName)
     {
         DeleteAttributesRequest request = null;
-        DeleteAttributesResponse response = null;
         ClearLastError();
 
         try
         {
             request = new DeleteAttributesRequest();
             request.WithDomainName(mSDBDomain).WithItemName(to_managed(pszwItemName));
-            response = mSDBClient.DeleteAttributes(request);
+            mSDBClient.DeleteAttributes(request);
 
         }
         catch (Exception exc)
@@ -355,12 +350,9 @@ public partial class ManagedBridge : IDisposable
 
                 for (int i = 0; i < getResult.Attribute.Count; i++)
                 {
-                    ReplaceableAttribute[] attributes = new ReplaceableAttribute[1] {
+                    putRequest.WithAttribute(
                         new ReplaceableAttribute().WithName(getResult.Attribute[i].Name).WithValue(
-                        getResult.Attribute[i].Value)
-                    };
-
-                    putRequest.WithAttribute(attributes);
+                        getResult.Attribute[i].Value));
                 }
 
                 mSDBClient.PutAttributes(putRequest);
@@ -418,9 +410,7 @@ public partial class ManagedBridge : IDisposable
 
                 }
 
-                List<ReplaceableAttribute> atts = request.Attribute;
-
-                atts.Add(
+                request.Attribute.Add(
                         new ReplaceableAttribute().WithName(to_managed(ppAttrs[i])).WithValue(
                         to_managed(ppAttrs[i + 1])).WithReplace(true));
             }
@@ -459,9 +449,7 @@ public partial class ManagedBridge : IDisposable
                 request = new PutAttributesRequest();
                 request.WithDomainName(mSDBDomain).WithItemName(to_managed(pszwItemName));
 
-                List<ReplaceableAttribute> atts = request.Attribute;
-
-                atts.Add(
+                request.Attribute.Add(
                         new ReplaceableAttribute().WithName(to_managed(ppAttrs[i])).WithValue(
                         to_managed(ppAttrs[i + 1])).WithReplace(true));
 
@@ -527,13 +515,13 @@ public partial class ManagedBridge : IDisposable
                     {
                         throw new Exception("Atribute name too large in SDBGetItem()");
                     }
-                    CRTWrapper.wcscpy_s((ppAttrs[i * 2]), 256, to_native(dataName));
+                    CRTWrapper.wcscpy_s(ppAttrs[i * 2], 256, to_native(dataName));
 
                     if (tempData.Length > 255)
                     {
                         throw new Exception("Atribute value too large in SDBGetItem()");
                     }
-                    CRTWrapper.wcscpy_s(((ppAttrs[(i * 2) + 1])), 256, 
+                    CRTWrapper.wcscpy_s(ppAttrs[(i * 2) + 1], 256, 
                         to_native(tempData));
                 }
             }
