@@ -481,7 +481,7 @@ public partial class ManagedBridge : IDisposable
         GetAttributesResponse response = null;
         GetAttributesResult result = null;
         Amazon.SimpleDB.Model.Attribute attr;
-        string tempData;
+        string dataValue;
         string dataName;
         ClearLastError();
 
@@ -509,7 +509,7 @@ public partial class ManagedBridge : IDisposable
 
                     dataName = attr.Name;
 
-                    tempData = attr.Value;
+                    dataValue = attr.Value;
 
                     if (dataName.Length > 255)
                     {
@@ -517,12 +517,12 @@ public partial class ManagedBridge : IDisposable
                     }
                     CRTWrapper.wcscpy_s(ppAttrs[i * 2], 256, to_native(dataName));
 
-                    if (tempData.Length > 255)
+                    if (dataValue.Length > 255)
                     {
                         throw new Exception("Atribute value too large in SDBGetItem()");
                     }
                     CRTWrapper.wcscpy_s(ppAttrs[(i * 2) + 1], 256, 
-                        to_native(tempData));
+                        to_native(dataValue));
                 }
             }
 
