@@ -23,14 +23,12 @@ namespace msclr.interop
 
         public unsafe string MarshalFromNative(char** from)
         {
-            string result = NativeToStringMarshaler.marshal_as(from, _clean_up_list);
-            return result;
+            return NativeToStringMarshaler.marshal_as(from, _clean_up_list);
         }
 
         public unsafe char* MarshalToNative(string from)
         {
-            char* result = StringToNativeMarshaler.marshal_as(from, _clean_up_list);
-            return result;
+            return StringToNativeMarshaler.marshal_as(from, _clean_up_list);
         }
 
         private void CleanUp()
@@ -67,8 +65,7 @@ namespace msclr.interop
 
             public static unsafe string marshal_as(char** from, LinkedList<object> clean_up_list)
             {
-                string result = CRTWrapper.MarshalAs(from);
-                return result;
+                return CRTWrapper.MarshalAs(from);
             }
         }
 
@@ -100,7 +97,7 @@ namespace msclr.interop
         {
             if (_ptr != null)
             {
-                CRTWrapper.Free((void*)_ptr);
+                CRTWrapper.Free(_ptr);
             }
         }
 
@@ -129,8 +126,7 @@ namespace msclr.interop
 
         public unsafe UnicodeStringHandle(char** to_object, string from_object)
         {
-            IntPtr ip = Marshal.StringToHGlobalUni(from_object);
-            _ip = ip;
+            _ip = Marshal.StringToHGlobalUni(from_object);
             *to_object = (char*)_ip.ToPointer();
         }
 
