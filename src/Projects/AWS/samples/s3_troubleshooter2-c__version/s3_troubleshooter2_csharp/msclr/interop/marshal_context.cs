@@ -7,19 +7,11 @@ namespace msclr.interop
     internal class context_node_base
     {
         public static bool _Needs_Context = true;
-
-        public context_node_base()
-        {
-        }
     }
 
     internal partial class marshal_context : IDisposable
     {
         internal readonly LinkedList<object> _clean_up_list = new LinkedList<object>();
-
-        public marshal_context()
-        {
-        }
 
         public unsafe string MarshalFromNative(char** from)
         {
@@ -59,10 +51,6 @@ namespace msclr.interop
 
         public class NativeToStringMarshaler
         {
-            public NativeToStringMarshaler()
-            {
-            }
-
             public static unsafe string marshal_as(char** from, LinkedList<object> clean_up_list)
             {
                 return CRTWrapper.MarshalAs(from);
@@ -71,10 +59,6 @@ namespace msclr.interop
 
         public partial class StringToNativeMarshaler
         {
-            public StringToNativeMarshaler()
-            {
-            }
-
             public static unsafe char* marshal_as(string from, LinkedList<object> clean_up_list)
             {
                 char* result;
@@ -165,9 +149,5 @@ namespace msclr.interop
     internal class NoContextNode : context_node_base
     {
         public static new bool _Needs_Context = false;
-
-        public NoContextNode()
-        {
-        }
     }
 }
