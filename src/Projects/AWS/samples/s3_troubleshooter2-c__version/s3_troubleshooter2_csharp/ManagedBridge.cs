@@ -357,7 +357,7 @@ public partial class ManagedBridge : IDisposable
 
                 mSDBClient.PutAttributes(putRequest);
 
-                if (this.HasError() == 0 && to_managed(pszwOrigItemName) != to_managed(pszwNewItemName))
+                if (to_managed(pszwOrigItemName) != to_managed(pszwNewItemName))
                 {
                     SDBDeleteItem(pszwOrigItemName);
                 }
